@@ -118,6 +118,11 @@ public class InstallTests : IDisposable
         return (int)Patch.GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { args });
     }
 
+    private static string[] RootEntries()
+    {
+        return Directory.GetFileSystemEntries(Root).OrderBy(e => e).ToArray();
+    }
+
     private static IEnumerable<Control> All(Control parent)
     {
         foreach (Control child in parent.Controls)
@@ -164,6 +169,12 @@ public class InstallTests : IDisposable
         Assert.Empty(Directory.GetDirectories(Root, "NB-*.tmp"));
     }
 
+    private void AssertNothingBuilt()
+    {
+        Assert.False(Directory.Exists(Target) || File.Exists(Target));
+        Assert.Empty(Directory.GetDirectories(Root, "NB-*.tmp"));
+    }
+
     [Fact]
     public void SilentInstallBuildsTheTranslatedCopy()
     {
@@ -176,5 +187,66 @@ public class InstallTests : IDisposable
     {
         Assert.Equal(0, Interactive(cancel: false));
         AssertInstalled();
+    }
+
+    [Fact]
+    public void InteractiveCancelWritesNothing()
+    {
+        string[] before = RootEntries();
+        Assert.Equal(1, Interactive(cancel: true));
+        Assert.Equal(before, RootEntries());
+    }
+
+    [Fact]
+    public void ExistingTargetIsLeftAsItWas()
+    {
+        string save = Path.Combine(Target, "save1.dat");
+        Directory.CreateDirectory(Target);
+        File.WriteAllText(save, "progress");
+        string[] before = RootEntries();
+        Assert.Equal(2, Main("--install", exe));
+        Assert.Equal(before, RootEntries());
+        Assert.Equal(new[] { save }, Directory.GetFileSystemEntries(Target, "*", SearchOption.AllDirectories));
+        Assert.Equal("progress", File.ReadAllText(save));
+
+        Directory.Delete(Target, true);
+        File.WriteAllText(Target, "a file");
+        before = RootEntries();
+        Assert.Equal(2, Main("--install", exe));
+        Assert.Equal(before, RootEntries());
+        Assert.Equal("a file", File.ReadAllText(Target));
+    }
+
+    [Fact]
+    public void FailedDigestStopsWithTheFileNameOnly()
+    {
+        MethodInfo install = Patch.GetMethod("Install", BindingFlags.NonPublic | BindingFlags.Static);
+        string dll = Path.Combine(game, "dll", "fontext.dll");
+        File.AppendAllText(dll, "changed");
+        Assert.Equal(2, Main("--install", exe));
+        AssertNothingBuilt();
+        var error = Assert.Throws<TargetInvocationException>(() => install.Invoke(null, new object[] { exe }));
+        Assert.Equal("文件校验未通过  fontext.dll\n请选择未修改的日文原版 1.1 游戏程序。", error.InnerException.Message);
+
+        Hashes["dll/fontext.dll"] = Digest(File.ReadAllBytes(dll));
+        File.AppendAllText(Dat, "changed");
+        Assert.Equal(2, Main("--install", exe));
+        AssertNothingBuilt();
+        error = Assert.Throws<TargetInvocationException>(() => install.Invoke(null, new object[] { exe }));
+        Assert.Equal("文件校验未通过  NightBird.dat\n请重新获取完整的补丁。", error.InnerException.Message);
+    }
+
+    // Each bad record follows the valid ones, so the output is complete unless Apply refuses it.
+    [Theory]
+    [InlineData(new[] { 0 })]                // zero count
+    [InlineData(new[] { 10, 149995 })]       // copy past the end of the 150000-byte source
+    [InlineData(new[] { -10, 0x01020304 })]  // 10-byte literal with only 4 bytes left in the entry
+    public void RefusedDiffRecordsLeaveNothing(int[] record)
+    {
+        diffs["00.ns2"] = diffs["00.ns2"].Concat(record.SelectMany(BitConverter.GetBytes)).ToArray();
+        File.Delete(Dat);
+        WritePatch();
+        Assert.Equal(2, Main("--install", exe));
+        AssertNothingBuilt();
     }
 }
