@@ -134,8 +134,9 @@ public class InstallTests : IDisposable
     }
 
     // Runs Main with no arguments while Application.Idle answers Mono's dialogs: the file dialog
-    // (the form with an empty file-name ComboBox) gets the exe and "Open", or "Cancel"; every
-    // message box gets "OK".
+    // (the form with an empty file-name ComboBox) gets "Cancel", or the game folder and "Open", then
+    // the exe and "Open", as a user gets past a start folder that no longer exists (Mono keeps the
+    // last one in ~/.mono/mwf_config); every message box gets "OK".
     private int Interactive(bool cancel)
     {
         var handled = new HashSet<Form>();
@@ -148,7 +149,11 @@ public class InstallTests : IDisposable
                 ComboBox name = All(form).OfType<ComboBox>().FirstOrDefault(c => c.Text == "");
                 string button = name == null ? "OK" : cancel ? "Cancel" : "Open";
                 if (name != null && !cancel)
+                {
+                    name.Text = game;
+                    All(form).OfType<Button>().First(b => b.Text.Replace("&", "") == "Open").PerformClick();
                     name.Text = exe;
+                }
                 All(form).OfType<Button>().First(b => b.Text.Replace("&", "") == button).PerformClick();
             }
         };
