@@ -133,6 +133,11 @@ public class InstallTests : IDisposable
         }
     }
 
+    private static void Click(Form form, string button)
+    {
+        All(form).OfType<Button>().First(b => b.Text.Replace("&", "") == button).PerformClick();
+    }
+
     // Runs Main with no arguments while Application.Idle answers Mono's dialogs: the file dialog
     // (the form with an empty file-name ComboBox) gets "Cancel", or the game folder and "Open", then
     // the exe and "Open", as a user gets past a start folder that no longer exists (Mono keeps the
@@ -151,10 +156,10 @@ public class InstallTests : IDisposable
                 if (name != null && !cancel)
                 {
                     name.Text = game;
-                    All(form).OfType<Button>().First(b => b.Text.Replace("&", "") == "Open").PerformClick();
+                    Click(form, "Open");
                     name.Text = exe;
                 }
-                All(form).OfType<Button>().First(b => b.Text.Replace("&", "") == button).PerformClick();
+                Click(form, button);
             }
         };
         Application.Idle += idle;
