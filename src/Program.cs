@@ -183,7 +183,7 @@ internal class NightBirdPatch
         string dst = Path.Combine(dir, key);
         // FileMode.CreateNew throws if the output already exists, so a file is never overwritten.
         using (FileStream src = File.OpenRead(Path.Combine(root, key)))
-        using (BinaryReader stream = new BinaryReader(entry.Open()))
+        using (BinaryReader diff = new BinaryReader(entry.Open()))
         using (FileStream output = new FileStream(dst, FileMode.CreateNew, FileAccess.Write))
         {
             // entry.Length is the uncompressed size; it is counted down so the loop stops exactly
@@ -191,7 +191,7 @@ internal class NightBirdPatch
             long remaining = entry.Length;
             while (remaining > 0)
             {
-                int count = stream.ReadInt32();
+                int count = diff.ReadInt32();
                 remaining -= 4;
                 // A zero count would loop without progress, and int.MinValue cannot be negated to
                 // a positive Int32.
@@ -199,13 +199,13 @@ internal class NightBirdPatch
                     throw new InvalidDataException();
                 if (count > 0)
                 {
-                    int source = stream.ReadInt32();
+                    int offset = diff.ReadInt32();
                     remaining -= 4;
                     // Keeps every copy record inside the source file.
-                    if (source < 0 || source + count > src.Length)
+                    if (offset < 0 || offset + count > src.Length)
                         throw new InvalidDataException();
                     // Seeks for each record, so copy records may refer to the source in any order.
-                    src.Position = source;
+                    src.Position = offset;
                     Transfer(src, output, count, buf);
                 }
                 else
@@ -213,7 +213,7 @@ internal class NightBirdPatch
                     // Here count is negative, so adding it subtracts the literal length. Example:
                     // count = -3 uses 4 header bytes plus 3 data bytes, taking 7 off remaining.
                     remaining += count;
-                    Transfer(stream.BaseStream, output, -count, buf);
+                    Transfer(diff.BaseStream, output, -count, buf);
                 }
             }
             // A record that runs past the end of the entry leaves remaining negative and is
